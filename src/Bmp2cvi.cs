@@ -96,10 +96,9 @@ class Bmp2cvi
              byte[] info = new byte[40]; 
 
              
-             Stream f = File.OpenRead(filename);
-             // The 14-byte file header is followed directly by the 40-byte info header; pixel data
-             // is read right after, so any palette or gap before the pixels would be taken as
-             // image data.
+             using Stream f = File.OpenRead(filename);
+             // The 14-byte file header is followed by the info header, of which the first 40
+             // bytes are read; pixel data is read from the offset at byte 10 of the file header.
              f.Read(head,0,head.Length);	    
              f.Read(info,0,info.Length);
 
@@ -139,6 +138,7 @@ class Bmp2cvi
 		      byte[] greydata = new byte[bmp.width * bmp.height];
 
 		    
+			   f.Seek(swp(head[10],head[11],head[12],head[13]), SeekOrigin.Begin);
 			   f.Read(bmpdata,0,bmpdata.Length); 	
 			
 		    f.Close();

@@ -14,21 +14,22 @@ public class Bmp2cviTests : IDisposable
 	}
 
 	/// <summary>
-	/// Writes a BMP with the plain 54-byte header; pixels are B,G,R bytes, bottom row first.
+	/// Writes a BMP whose info header takes infoSize bytes, zeros past the first 40; pixels are
+	/// B,G,R bytes, bottom row first.
 	/// </summary>
-	private string WriteBmp(string magic, int width, int height, int depth, byte[] pixels)
+	private string WriteBmp(string magic, int width, int height, int depth, byte[] pixels, int infoSize = 40)
 	{
-		byte[] data = new byte[54 + pixels.Length];
+		byte[] data = new byte[14 + infoSize + pixels.Length];
 		data[0] = (byte)magic[0];
 		data[1] = (byte)magic[1];
 		BitConverter.GetBytes(data.Length).CopyTo(data, 2);
-		data[10] = 54;
-		data[14] = 40;
+		data[10] = (byte)(14 + infoSize);
+		data[14] = (byte)infoSize;
 		BitConverter.GetBytes(width).CopyTo(data, 18);
 		BitConverter.GetBytes(height).CopyTo(data, 22);
 		data[26] = 1;
 		data[28] = (byte)depth;
-		pixels.CopyTo(data, 54);
+		pixels.CopyTo(data, 14 + infoSize);
 		string path = Path.Combine(dir, "image.bmp");
 		File.WriteAllBytes(path, data);
 		return path;
@@ -59,14 +60,16 @@ public class Bmp2cviTests : IDisposable
 	// codes 0,1,0,1.. ordered (thresholds 0,48,12,60,.. against 32), 1,2,1,2.. diffused (error -43
 	// then 0) and 1 undithered; white gives 0. The frame is two bytes of the top row then 00 00, the
 	// fill byte is 00 (a tie keeps the lowest byte), and delta 1 wins: a run of 2 then a skip of 2.
+	// The pixels are found at the file header's offset, also past a 124-byte info header.
 	[Theory]
 	[InlineData(null, "Ordered dithering", "11")]
 	[InlineData("-ordered", "Ordered dithering", "11")]
 	[InlineData("-diffuse", "Diffusing", "66")]
 	[InlineData("-nodither", "No Dither", "55")]
-	public void ConvertWritesTheSmallestEncoding(string option, string method, string topRow)
+	[InlineData(null, "Ordered dithering", "11", 124)]
+	public void ConvertWritesTheSmallestEncoding(string option, string method, string topRow, int infoSize = 40)
 	{
-		string bmp = WriteBmp("BM", 8, 2, 24, Pixels(8, 255, 255, 255).Concat(Pixels(8, 64, 128, 192)).ToArray());
+		string bmp = WriteBmp("BM", 8, 2, 24, Pixels(8, 255, 255, 255).Concat(Pixels(8, 64, 128, 192)).ToArray(), infoSize);
 
 		string output = Run(option == null ? new[] { bmp } : new[] { option, bmp });
 
