@@ -35,11 +35,7 @@ class Bmp2cvi
    private static int swp(byte b0,byte b1,byte b2,byte b3)
       {
       // Assembles a little-endian 32-bit int, e.g. bytes 0x40,0x01,0,0 give 320.
-      int i0 = b0;
-      int i1 = b1;
-      int i2 = b2;
-      int i3 = b3;
-	   return i0+(i1<<8)+(i2<<16)+(i3<<24);
+	   return b0+(b1<<8)+(b2<<16)+(b3<<24);
       }
 
    /// <summary>
@@ -47,9 +43,7 @@ class Bmp2cvi
    /// </summary>
    private static int byte_swap(byte b0,byte b1)
       {
-      int i0 = b0;
-      int i1 = b1;
-	   return i0+(i1<<8);
+	   return b0+(b1<<8);
       }
 
 
@@ -108,7 +102,7 @@ class Bmp2cvi
 	          // the bit depth at offset 14 is used.
 	          bmp.width = swp(info[4],info[5],info[6],info[7]); 
 	          bmp.height = swp(info[8],info[9],info[10],info[11]); 
-	          bmp.depth = (short)(info[14]);
+	          bmp.depth = info[14];
          	
              Console.WriteLine("{0} : {1} x {2} x {3}", filename, bmp.width, bmp.height, bmp.depth);
 		     
@@ -189,7 +183,6 @@ class Bmp2cvi
 
 		    // will not compress?
 
-		    int outsize = bmp.width * bmp.height / 4;
 		    int compressmethod=1;
 		    // RLE is the default; a delta method wins only when strictly smaller, so ties keep the
 		    // earlier method.
@@ -214,9 +207,9 @@ class Bmp2cvi
 		    
 		    // If no encoding beats the raw packed size, the frame is stored raw, e.g. 320x200
 		    // gives 16000 bytes.
-		    if (maybesize >= outsize) 
+		    if (maybesize >= twobitsize) 
 		    	{
-		    	maybesize = outsize;  
+		    	maybesize = twobitsize;  
 		    	compressmethod = 0;  
 		    	}
 		    

@@ -115,7 +115,7 @@ public class Cv1
 	        {
 	            if (lcolour == -1) {
 					// Negated length as a byte, e.g. a run of 5 gives 251.
-					outdata[pos++] = (byte)((0-plen));
+					outdata[pos++] = (byte)(0-plen);
 				} else {
 					outdata[pos++] = (byte)(plen);
 					outdata[pos++] = pix[i-1];
