@@ -15,8 +15,8 @@ public class Cv1
 	
 	public int encode_none(byte[] pix, byte[] outdata)
 	{
-	   for (int in0=0;in0<pix.Length;in0++)
-		outdata[in0] = pix[in0];
+	   for (int i=0;i<pix.Length;i++)
+		outdata[i] = pix[i];
 		
 		set_as_previous(pix);
 
@@ -32,9 +32,9 @@ public class Cv1
         byte currentColour = pix[0];
 		byte currentLength = 1;
 
-		for (int in0=1;in0<pix.Length;in0++) 
+		for (int i=1;i<pix.Length;i++) 
 	    {
-	    	if ((pix[in0] == currentColour) && (currentLength<126)) currentLength++;
+	    	if ((pix[i] == currentColour) && (currentLength<126)) currentLength++;
 	    	else
 	    	{
                 outdata[pos] = currentLength;
@@ -42,7 +42,7 @@ public class Cv1
 		    
 			    pos+=2;
 
-			    currentColour = pix[in0];
+			    currentColour = pix[i];
 			    currentLength = 1;
 	    	}
 	    }
@@ -71,14 +71,14 @@ public class Cv1
         byte currentColour = pix[0];
 		byte currentLength = 1;
 
-		for (int in0=1;in0<pix.Length;in0++) 
+		for (int i=1;i<pix.Length;i++) 
 	    {
-	    	if ((pix[in0] == currentColour) && (currentLength<126)) currentLength++;
+	    	if ((pix[i] == currentColour) && (currentLength<126)) currentLength++;
 	    	else
 	    	{
 			    size+=2;
 
-			    currentColour = pix[in0];
+			    currentColour = pix[i];
 			    currentLength = 1;
 	    	}
 	    }
